@@ -217,6 +217,10 @@ namespace ZALNEVEL.Services
 
         public ConnectionInformation? ActiveConnectionInformation => _activeConnection;
 
+        public ILocation? SelectedLocation { get; private set; }
+
+        public void SetLocation(ILocation location) => SelectedLocation = location;
+
         /// <summary>
         /// These flags are only stored here; BuildProps reads the leak-protection and kill-switch
         /// choices from Settings.Default.
