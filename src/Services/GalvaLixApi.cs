@@ -13,7 +13,7 @@ namespace ZALNEVEL.Services
         {
             Timeout = TimeSpan.FromSeconds(10)
         };
-        private const string BaseUrl = "https://atomapi.com";
+        private static readonly string BaseUrl = Helpers.Resource.Get("AtomApiURL", "https://atomapi.com").TrimEnd('/');
 
         public LoginValidationResult ValidateAndFetchAccountBlocking(string uuidOrUsername, string vpnPass)
         {

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace ZALNEVEL.Views
+{
+    public partial class LoginView : Window
+    {
+        public LoginView()
+        {
+            InitializeComponent();
+        }
+    }
+}
