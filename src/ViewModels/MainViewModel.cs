@@ -337,9 +337,9 @@ namespace ZALNEVEL.ViewModels
         /// </summary>
         public async Task GoHomeAsync(CityList location)
         {
-            _selectedLocationItem = _sdk.GetLocationById(location.Id);
-            SelectedLocationItem = _selectedLocationItem;
-            if (SelectedLocationItem != null)
+            var found = _sdk.GetLocationById(location.Id);
+            SelectedLocationItem = found;
+            if (found != null)
             {
                 // The home tab is assumed to be the first item, which the constructor's casts
                 // require.
@@ -406,6 +406,7 @@ namespace ZALNEVEL.ViewModels
             _sdk.VpnConnectionStatusChanged += OnVpnConnectionStatusChanged;
             _sdk.UserLocationStatusChanged += SdkOnUserLocationStatusChanged;
             Dialog = dialogManager;
+            Settings.Default.PropertyChanged += OnSettingsPropertyChanged;
             HomeViewModel1 = HomeTable;
             HomeTable.UpdateFavoriteList();
 
@@ -512,7 +513,7 @@ namespace ZALNEVEL.ViewModels
 
         public void OpenSettingsTab()
         {
-            SelectedIndex = 1;
+            SelectedIndex = 2;
         }
 
         /// <summary>

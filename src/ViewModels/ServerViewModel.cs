@@ -370,6 +370,19 @@ namespace ZALNEVEL.ViewModels
 
         public void UpdateAllList(string searchText) => _ = UpdateAllListAsync(searchText);
 
+        /// <summary>
+        /// Marks or unmarks a city as favourite, then refreshes the lists here and on the home tab.
+        /// </summary>
+        public void ToggleFavorite(CityList city)
+        {
+            if (city.Fav)
+                Db.delete(city.Id);
+            else
+                Db.SaveFavoriteList(new FavoriteCityList { Id = city.Id, Name = city.Name, Code = city.Code, CountryCode = city.CountryCode });
+            UpdateAllList(Search);
+            MainViewModel?.ChangeHoise();
+        }
+
         public void UpdateFavoriteList() => _ = UpdateFavoriteListAsync();
 
         /// <summary>
@@ -748,7 +761,7 @@ namespace ZALNEVEL.ViewModels
             // A null catalogue becomes empty and null rows are dropped, so the filter never
             // receives a null from this path.
             var sdkLocations = SDK.Locations ?? Enumerable.Empty<ILocation>();
-            var itemsToAdd = new List<ILocation>();
+            var itemsToAdd = new List<ILocation> { new ZALNEVEL.Services.BestAvailableLocation() };
             itemsToAdd.AddRange(sdkLocations.Where(x => x != null));
             // Clear and AddRange run in one Edit, so subscribers receive a single change set and
             // never see an empty list in between.
