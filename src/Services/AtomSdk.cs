@@ -821,7 +821,7 @@ namespace ZALNEVEL.Services
                 using var http = new HttpClient();
                 http.Timeout = TimeSpan.FromSeconds(10);
                 // Queries a public IP echo service that answers with a small JSON object.
-                using var resp = await http.GetAsync("https://api.ipify.org?format=json", token).ConfigureAwait(false);
+                using var resp = await http.GetAsync(Resource.Get("PublicIpURL", "https://api.ipify.org?format=json"), token).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return null;
                 var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (string.IsNullOrWhiteSpace(json)) return null;

@@ -1,14 +1,16 @@
 /*
- * Stand-in for the account web API (a sign-in service, not rebuilt) that GalvaLixApi calls. It
- * listens on 127.0.0.1 and answers the five requests GalvaLixApi makes, in the shapes it parses,
- * over the accounts listed in accounts.json, kept in memory while it runs:
+ * Stand-in for the account web API (a sign-in service, not rebuilt) that GalvaLixApi calls, and
+ * for the public-IP echo service that AtomSdk asks. It listens on 127.0.0.1 and answers the five
+ * requests GalvaLixApi makes, in the shapes it parses, over the accounts listed in accounts.json,
+ * kept in memory while it runs, and the public-IP request:
  *   POST   /auth/v1/accessToken  secretKey=...&grantType=secret  -> {"accessToken": ...}
  *   POST   /vam/v3/create        {"uuid": ...}  -> response_code 11001 for a known uuid, else
  *                                                  creates it and answers response_code 1
  *   POST   /vam/v2/generate      {"uuid": ...}  -> {"vpnUsername": ..., "vpnPassword": ...}
  *   GET    /vam/v2/status?vpnUsername=...        -> {"status": ...}
  *   DELETE /vam/v2/delete        {"vpnUsername": ...}
- * Every request but the first needs an X-AccessToken header that the first handed out.
+ *   GET    /ip                                   -> {"ip": ...}, the caller's address as seen here
+ * Every request but the first and the last needs an X-AccessToken header that the first handed out.
  * Usage: dotnet run --project stubs/AccountApi [-- http://127.0.0.1:5080/]
  */
 using System.Net;
@@ -51,6 +53,9 @@ while (true)
         tokens.Add(token);
         return (200, new JsonObject { ["accessToken"] = token });
     }
+
+    if (route == "GET /ip")
+        return (200, new JsonObject { ["ip"] = request.RemoteEndPoint.Address.ToString() });
 
     if (!tokens.Contains(request.Headers["X-AccessToken"] ?? ""))
         return (401, new JsonObject { ["message"] = "Invalid access token." });
