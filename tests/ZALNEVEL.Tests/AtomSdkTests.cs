@@ -32,7 +32,7 @@ namespace ZALNEVEL.Tests
             probe.Start();
             var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            // The entry point blocks on the stand-in's async Main, which returns once it listens.
+            // The entry point waits for ever on the stand-in's async Main; Main itself returns once it listens.
             Assembly.Load("AccountApi").EntryPoint!.DeclaringType!.GetMethod("<Main>$", BindingFlags.Static | BindingFlags.NonPublic)!
                 .Invoke(null, new object[] { new[] { url + "/" } });
             Application.Current.Resources["AtomSecretKey"] = "test-secret";
