@@ -348,23 +348,24 @@ namespace ZALNEVEL.Services
 
             try
             {
-                // Figure out plan & props FIRST so we can set _activeConnection to the candidate
+                // Figure out plan & location FIRST so we can set _activeConnection to the candidate
                 BuildProtocolPlan(out var primary, out var secondary, out var tertiary);
-                // With a null location, BuildProps uses the first available country, and the
-                // recommended location fetched next only fills _activeConnection.
-                var props = BuildProps(location, primary, secondary, tertiary, useSmartDialing, useOptimization);
 
                 // IMPORTANT: set AtomConnection to the same location we pass to the SDK
                 if (location == null)
                 {
-                    // May be null when the recommendation fails or has no city.
+                    // A null location dials the recommended one. It may be null when the
+                    // recommendation fails or has no city, and BuildProps then uses the first
+                    // available country.
                     var rec = await GetRecommendedLocationAsILocationAsync();
                     _activeConnection = new ConnectionInformation { Location = rec };
+                    location = rec;
                 }
                 else
                 {
                     _activeConnection = new ConnectionInformation { Location = location };
                 }
+                var props = BuildProps(location, primary, secondary, tertiary, useSmartDialing, useOptimization);
 
                 IsConnected = false;
                 IsConnecting = true;
@@ -548,7 +549,7 @@ namespace ZALNEVEL.Services
             }
             else // Automatic
             {
-                primary = wg;  // prefer WireGuard first
+                primary = wg ?? udp ?? ike;  // prefer WireGuard first, else UDP, else IKE
                 secondary = udp;   // fallbacks
                 tertiary = ike;
             }

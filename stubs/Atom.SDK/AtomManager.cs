@@ -38,6 +38,7 @@ namespace Atom.SDK.Net
             new City { Id = 3, Name = "Tokyo", CountrySlug = "JP" },
             new City { Id = 4, Name = "New York", CountrySlug = "US" },
             new City { Id = 5, Name = "Los Angeles", CountrySlug = "US" },
+            new City { Id = 6, Name = "Chicago", CountrySlug = "US" },
         };
 
         private readonly object _lock = new object();
