@@ -1,6 +1,6 @@
 /*
- * Keeps the favourite and recent location lists in a SQLite file in a DB folder under the
- * process's current directory. Every public method first calls CreateDbFile, which creates the
+ * Keeps the favourite and recent location lists in a SQLite file in a DB folder beside the
+ * program. Every public method first calls CreateDbFile, which creates the
  * folder, the file and the tables when they are missing. It also adds the ConnectedTime column to
  * an older RecentItems table. Each method then opens a fresh connection for its own statements and
  * closes it on return, so no connection or transaction is shared between calls. Favourites stay
@@ -18,11 +18,11 @@ namespace ZALNEVEL.Model
     {
         #region Properties
         /// <summary>
-        /// Computed once, when the type is first used, from the working directory at that moment
-        /// rather than the executable's folder. Starting the process from another directory
-        /// therefore reads and writes a different database.
+        /// Computed once, when the type is first used, from the program's folder rather than the
+        /// working directory, so starting the process from another directory keeps the same
+        /// database.
         /// </summary>
-        static string dbPath = Environment.CurrentDirectory + @"\DB";
+        static string dbPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DB");
         /// <summary>
         /// Stays empty until CreateDbFile runs. EnsureTablesAndSchema and GetConnString both read
         /// it, so both depend on CreateDbFile having been called first.

@@ -1,6 +1,6 @@
 /*
  * The favourites and recents jobs through src/Model/Db.cs, run as the program runs it: the store
- * lives in a DB folder under the working directory, which these tests point at a new folder.
+ * lives in a DB folder beside the program, and these tests start from another working directory.
  */
 using System;
 using System.Data.SQLite;
@@ -14,10 +14,11 @@ namespace ZALNEVEL.Tests
     public class DbTests
     {
         private static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "zalnevel-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string DbFile = Path.Combine(AppContext.BaseDirectory, "DB") + @"\VpnLocalDb.sqlite";
 
         public DbTests()
         {
-            // Db fixes its path from the working directory when it is first used.
+            // Db fixes its path when it is first used; the working directory must not move it.
             Directory.CreateDirectory(WorkDir);
             Environment.CurrentDirectory = WorkDir;
             Db.deleteWholeList();
@@ -81,7 +82,7 @@ namespace ZALNEVEL.Tests
         [Fact]
         public void An_older_recent_table_gains_ConnectedTime_and_its_rows_sort_last()
         {
-            using (var conn = new SQLiteConnection("Data Source=" + Environment.CurrentDirectory + @"\DB\VpnLocalDb.sqlite;Version=3;"))
+            using (var conn = new SQLiteConnection("Data Source=" + DbFile + ";Version=3;FailIfMissing=True;"))
             {
                 conn.Open();
                 using var cmd = conn.CreateCommand();
