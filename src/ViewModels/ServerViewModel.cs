@@ -2,7 +2,7 @@
  * Keeps a searchable catalogue of VPN locations and turns it into country, city and favourite
  * lists for the view. The SDK's location snapshot goes into a DynamicData source list. The source
  * list is filtered by the throttled Search value and mirrored into a UI-bound collection. A second
- * throttled subscription rebuilds the grouped lists from that collection on a background task, and
+ * throttled subscription rebuilds the grouped lists from the source list on a background task, and
  * each newer rebuild cancels the one before it. SDK events update the connection state, the
  * current IP and the visible location. The connect methods hand a chosen row or a recommended
  * location to the SDK or to MainViewModel.
@@ -32,8 +32,7 @@ namespace ZALNEVEL.ViewModels
     {
         /// <summary>
         /// The UI-bound mirror of the filtered source list. It is written only by the Bind step on
-        /// the dispatcher, so it is read there too, which is why the rebuild snapshots it through
-        /// the dispatcher.
+        /// the dispatcher, so it is read there too.
         /// </summary>
         private readonly ObservableCollectionExtended<ILocation> _items = new ObservableCollectionExtended<ILocation>();
 
@@ -386,9 +385,9 @@ namespace ZALNEVEL.ViewModels
         public void UpdateFavoriteList() => _ = UpdateFavoriteListAsync();
 
         /// <summary>
-        /// Builds three lists in stages. It snapshots _items on the UI thread, groups and sorts on
-        /// the thread pool and publishes on the UI thread. Any cancellation or exception ends the
-        /// method quietly and leaves the lists published earlier in place.
+        /// Builds three lists in stages. It snapshots the source list on the UI thread, groups and
+        /// sorts on the thread pool and publishes on the UI thread. Any cancellation or exception
+        /// ends the method quietly and leaves the lists published earlier in place.
         /// </summary>
         public async Task UpdateAllListAsync(string searchText)
         {
@@ -408,10 +407,11 @@ namespace ZALNEVEL.ViewModels
             List<ILocation> snapshot = null;
             try
             {
-                // Copying on the dispatcher avoids enumerating _items while Bind is changing it. A
-                // failure here returns before any list is touched.
+                // The unfiltered source is copied, because _items may still hold the rows of an
+                // earlier search until the separately throttled filter binds. A failure here
+                // returns before any list is touched.
                 await System.Windows.Application.Current.Dispatcher
-                    .InvokeAsync(() => { snapshot = _items.ToList(); });
+                    .InvokeAsync(() => { snapshot = _locationsSource.Items.ToList(); });
             }
             catch (OperationCanceledException) { return; }
             catch (Exception) { return; }
@@ -423,8 +423,7 @@ namespace ZALNEVEL.ViewModels
                 {
                     token.ThrowIfCancellationRequested();
                     IEnumerable<ILocation> q = snapshot;
-                    // The snapshot comes from _items, which has already passed the DynamicData
-                    // filter for the same Search text. This pass filters it again with the text
+                    // The snapshot is the whole source list, so this pass filters it with the text
                     // passed in.
                     if (!string.IsNullOrWhiteSpace(searchText))
                     {
@@ -726,8 +725,8 @@ namespace ZALNEVEL.ViewModels
         }
 
         /// <summary>
-        /// Detaches the catalogue event and cancels any running rebuild. The constructor is the
-        /// only place the event is attached.
+        /// Detaches the catalogue event and cancels any running rebuild. OnActivate attaches the
+        /// event again.
         /// </summary>
         protected override void OnDeactivate(bool close)
         {
@@ -745,6 +744,20 @@ namespace ZALNEVEL.ViewModels
             // The next UpdateAllListAsync sees null here and creates a new source without
             // cancelling.
             _updateCts = null;
+        }
+
+        /// <summary>
+        /// Attaches the catalogue event that OnDeactivate detached. Detaching first keeps the
+        /// constructor's handler from being added twice.
+        /// </summary>
+        protected override void OnActivate()
+        {
+            base.OnActivate();
+            if (SDK is ZALNEVEL.Services.AtomSdk atomSdk)
+            {
+                atomSdk.LocationsUpdated -= OnLocationsUpdated;
+                atomSdk.LocationsUpdated += OnLocationsUpdated;
+            }
         }
 
         private void OnLocationsUpdated()
