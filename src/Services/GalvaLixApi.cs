@@ -236,10 +236,15 @@ namespace ZALNEVEL.Services
                     req.Headers.TryAddWithoutValidation("X-AccessToken", accessToken);
                     req.Content = new StringContent(body, Encoding.UTF8, "application/json");
 
-                    _http.SendAsync(req, CancellationToken.None).GetAwaiter().GetResult();
+                    var res = _http.SendAsync(req, CancellationToken.None).GetAwaiter().GetResult();
+                    if (!res.IsSuccessStatusCode)
+                        Log.Warning("GalvaLixApi.TryDeleteAccount failed: {StatusCode}", res.StatusCode);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "GalvaLixApi.TryDeleteAccount failed");
+            }
         }
 
         private CreateResult ParseCreateResult(string raw)
