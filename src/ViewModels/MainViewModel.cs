@@ -89,20 +89,20 @@ namespace ZALNEVEL.ViewModels
         /// <summary>
         /// Background colour string, assigned only by UpdateUi from the dark mode setting.
         /// </summary>
-        private string _background1;
+        private string _background;
 
-        public string Background1
+        public string Background
         {
-            get => _background1;
+            get => _background;
             set
             {
-                if (string.Equals(_background1, value, StringComparison.Ordinal))
+                if (string.Equals(_background, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                _background1 = value;
-                OnPropertyChanged(nameof(Background1));
+                _background = value;
+                OnPropertyChanged(nameof(Background));
             }
         }
         private IPAddress _ipAddress;
@@ -124,22 +124,22 @@ namespace ZALNEVEL.ViewModels
             }
         }
         /// <summary>
-        /// Foreground colour string, paired with Background1 in UpdateUi.
+        /// Foreground colour string, paired with Background in UpdateUi.
         /// </summary>
-        private string _forg1;
+        private string _foreground;
 
-        public string Forg1
+        public string Foreground
         {
-            get => _forg1;
+            get => _foreground;
             set
             {
-                if (string.Equals(_forg1, value, StringComparison.Ordinal))
+                if (string.Equals(_foreground, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                _forg1 = value;
-                OnPropertyChanged(nameof(Forg1));
+                _foreground = value;
+                OnPropertyChanged(nameof(Foreground));
             }
         }
         private string _visibleLocation = null;
@@ -176,55 +176,55 @@ namespace ZALNEVEL.ViewModels
         }
 
 
-        private HomeViewModel _homeViewModel1;
+        private HomeViewModel _homeViewModel;
 
-        public HomeViewModel HomeViewModel1
+        public HomeViewModel HomeViewModel
         {
-            get => _homeViewModel1;
+            get => _homeViewModel;
             set
             {
-                if (Equals(_homeViewModel1, value))
+                if (Equals(_homeViewModel, value))
                 {
                     return;
                 }
 
-                _homeViewModel1 = value;
-                OnPropertyChanged(nameof(HomeViewModel1));
+                _homeViewModel = value;
+                OnPropertyChanged(nameof(HomeViewModel));
             }
         }
 
-        private SettingsViewModel _settingsViewModel1;
+        private SettingsViewModel _settingsViewModel;
 
-        public SettingsViewModel SettingsViewModel1
+        public SettingsViewModel SettingsViewModel
         {
-            get => _settingsViewModel1;
+            get => _settingsViewModel;
             set
             {
-                if (Equals(_settingsViewModel1, value))
+                if (Equals(_settingsViewModel, value))
                 {
                     return;
                 }
 
-                _settingsViewModel1 = value;
-                OnPropertyChanged(nameof(SettingsViewModel1));
+                _settingsViewModel = value;
+                OnPropertyChanged(nameof(SettingsViewModel));
             }
         }
 
 
-        private ServerViewModel _serverViewModel1;
+        private ServerViewModel _serverViewModel;
 
-        public ServerViewModel ServerViewModel1
+        public ServerViewModel ServerViewModel
         {
-            get => _serverViewModel1;
+            get => _serverViewModel;
             set
             {
-                if (Equals(_serverViewModel1, value))
+                if (Equals(_serverViewModel, value))
                 {
                     return;
                 }
 
-                _serverViewModel1 = value;
-                OnPropertyChanged(nameof(ServerViewModel1));
+                _serverViewModel = value;
+                OnPropertyChanged(nameof(ServerViewModel));
             }
         }
 
@@ -355,7 +355,7 @@ namespace ZALNEVEL.ViewModels
                     ConnectedTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                 }, 5);
                 activeviewmodel.UpdateRecentList();
-                HomeViewModel1 = activeviewmodel;
+                HomeViewModel = activeviewmodel;
                 activeviewmodel.UpdateFavoriteList();
                 activeviewmodel.SelectedLocationCountryCode = _selectedLocationItem.CountryCode;
                 activeviewmodel.SelectedLocationCountry = _selectedLocationItem.Country;
@@ -401,13 +401,13 @@ namespace ZALNEVEL.ViewModels
             HomeTable.MainViewModel = this;
             var SettTable = (SettingsViewModel)Items[2];
             SettTable.mainViewModel = this;
-            ServerViewModel1 = ServerTable;
+            ServerViewModel = ServerTable;
             _sdk = sdk;
             _sdk.VpnConnectionStatusChanged += OnVpnConnectionStatusChanged;
             _sdk.UserLocationStatusChanged += SdkOnUserLocationStatusChanged;
             Dialog = dialogManager;
             Settings.Default.PropertyChanged += OnSettingsPropertyChanged;
-            HomeViewModel1 = HomeTable;
+            HomeViewModel = HomeTable;
             HomeTable.UpdateFavoriteList();
 
             var saved = Settings.Default.SelectedCity;
@@ -496,19 +496,19 @@ namespace ZALNEVEL.ViewModels
             DarkMode = Settings.Default.DarkMode;
             if (DarkMode)
             {
-                Background1 = "#404040";
-                Forg1 = "#FAFAFA";
+                Background = "#404040";
+                Foreground = "#FAFAFA";
 
             }
             else
             {
-                Background1 = "#fafafa";
-                Forg1 = "#3A3A3A";
+                Background = "#fafafa";
+                Foreground = "#3A3A3A";
             }
 
             // Propagate visual updates to child view models
-            HomeViewModel1.UpdateUi();
-            ServerViewModel1.UpdateUi();
+            HomeViewModel.UpdateUi();
+            ServerViewModel.UpdateUi();
         }
 
         public void OpenSettingsTab()
@@ -544,7 +544,7 @@ namespace ZALNEVEL.ViewModels
         /// </summary>
         public void ChangeHoise()
         {
-            var activeviewmodel = HomeViewModel1;
+            var activeviewmodel = HomeViewModel;
             activeviewmodel.UpdateFavoriteList();
         }
 
@@ -615,7 +615,7 @@ namespace ZALNEVEL.ViewModels
         /// </summary>
         public void UpdateUi2()
         {
-            var activeviewmodel = HomeViewModel1;
+            var activeviewmodel = HomeViewModel;
             activeviewmodel.UpdateFavoriteList();
         }
 
