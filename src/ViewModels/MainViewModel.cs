@@ -2,7 +2,7 @@
  * Main screen conductor that owns the home, server and settings tabs and keeps connection state,
  * visible location and theme colours in bindable properties. The constructor wires each tab back
  * to this object, subscribes to SDK status events, restores the saved location and applies the
- * theme. OnInitialize then starts any configured startup connection, and Connecto or GoHomeAsync
+ * theme. OnInitialize then starts any configured startup connection, and QuickConnect or GoHomeAsync
  * select a location, record it in the recent list and hand the connect call to the home tab. The
  * selected location and kill switch live in application settings and are saved as soon as they
  * change.
@@ -379,10 +379,10 @@ namespace ZALNEVEL.ViewModels
         }
 
         /// <summary>
-        /// Despite its name, this overload writes the field directly. It raises no change
-        /// notification, does not call the SDK and saves no setting.
+        /// Writes the field directly. It raises no change notification, does not call the SDK and
+        /// saves no setting.
         /// </summary>
-        public void GetSelectedLocationItem(ILocation location)
+        public void SetSelectedLocationItem(ILocation location)
         {
             _selectedLocationItem = location;
         }
@@ -395,20 +395,20 @@ namespace ZALNEVEL.ViewModels
         public MainViewModel(IEnumerable<IMainScreenTabItem> tabs, ISDK sdk, IDialogManager dialogManager)
         {
             Items.AddRange(tabs);
-            var ServerTable = (ServerViewModel)Items[1];
-            ServerTable.MainViewModel = this;
-            var HomeTable = (HomeViewModel)Items[0];
-            HomeTable.MainViewModel = this;
-            var SettTable = (SettingsViewModel)Items[2];
-            SettTable.mainViewModel = this;
-            ServerViewModel = ServerTable;
+            var serverTab = (ServerViewModel)Items[1];
+            serverTab.MainViewModel = this;
+            var homeTab = (HomeViewModel)Items[0];
+            homeTab.MainViewModel = this;
+            var settingsTab = (SettingsViewModel)Items[2];
+            settingsTab.mainViewModel = this;
+            ServerViewModel = serverTab;
             _sdk = sdk;
             _sdk.VpnConnectionStatusChanged += OnVpnConnectionStatusChanged;
             _sdk.UserLocationStatusChanged += SdkOnUserLocationStatusChanged;
             Dialog = dialogManager;
             Settings.Default.PropertyChanged += OnSettingsPropertyChanged;
-            HomeViewModel = HomeTable;
-            HomeTable.UpdateFavoriteList();
+            HomeViewModel = homeTab;
+            homeTab.UpdateFavoriteList();
 
             var saved = Settings.Default.SelectedCity;
             if (!string.IsNullOrWhiteSpace(saved))
@@ -528,9 +528,9 @@ namespace ZALNEVEL.ViewModels
         }
 
         /// <summary>
-        /// Home Screen screens
+        /// Shows the home tab and refreshes its favourites.
         /// </summary>
-        public void GoHome2()
+        public void GoHome()
         {
             
             ActivateItem(Items.First());
@@ -542,10 +542,9 @@ namespace ZALNEVEL.ViewModels
         /// <summary>
         /// Refreshes favourites on the stored home tab without activating it.
         /// </summary>
-        public void ChangeHoise()
+        public void UpdateHomeFavorites()
         {
-            var activeviewmodel = HomeViewModel;
-            activeviewmodel.UpdateFavoriteList();
+            HomeViewModel.UpdateFavoriteList();
         }
 
         /// <summary>
@@ -573,7 +572,7 @@ namespace ZALNEVEL.ViewModels
         /// caller. A recommended location is only requested when the SDK is the concrete AtomSdk
         /// type. Without one, the SDK is asked to connect with null and true.
         /// </summary>
-        public async Task Connecto()
+        public async Task QuickConnect()
         {
             await _sdk.Disconnect();
             try
@@ -603,20 +602,10 @@ namespace ZALNEVEL.ViewModels
                 };
                 await GoHomeAsync(cityItem);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 await _sdk.InitiateConnection(null, true);
             }
-        }
-
-        /// <summary>
-        /// Same effect as ChangeHoise: it refreshes favourites on the stored home tab.
-        /// </summary>
-        public void UpdateUi2()
-        {
-            var activeviewmodel = HomeViewModel;
-            activeviewmodel.UpdateFavoriteList();
         }
 
         public void Website()

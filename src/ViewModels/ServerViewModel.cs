@@ -379,7 +379,7 @@ namespace ZALNEVEL.ViewModels
             else
                 Db.SaveFavoriteList(new FavoriteCityList { Id = city.Id, Name = city.Name, Code = city.Code, CountryCode = city.CountryCode });
             UpdateAllList(Search);
-            MainViewModel?.ChangeHoise();
+            MainViewModel?.UpdateHomeFavorites();
         }
 
         public void UpdateFavoriteList() => _ = UpdateFavoriteListAsync();
@@ -548,7 +548,7 @@ namespace ZALNEVEL.ViewModels
                     var items = new ObservableCollectionExtended<ZALNEVEL.Model.FavoriteCityList>();
                     items.AddRange(fav);
                     favouriteLists = CollectionViewSource.GetDefaultView(items) as ListCollectionView;
-                    MainViewModel?.UpdateUi2();
+                    MainViewModel?.UpdateHomeFavorites();
                 });
             }
             catch (Exception)
@@ -649,10 +649,10 @@ namespace ZALNEVEL.ViewModels
         /// result, InitiateConnection(null, true) is used. A Disconnect failure propagates because
         /// it sits outside the try.
         /// </summary>
-        public async Task Connecto()
+        public async Task QuickConnect()
         {
             await SDK.Disconnect();
-            MainViewModel?.GoHome2();
+            MainViewModel?.GoHome();
 
             // Resolve the recommended city and update GoHome previews via MainViewModel
             try
@@ -680,11 +680,10 @@ namespace ZALNEVEL.ViewModels
                 };
                 await this.MainViewModel.GoHomeAsync(city);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure while resolving the recommendation or navigating falls back to
                 // InitiateConnection(null, true).
-                _ = ex;
                 await this.SDK.InitiateConnection(null, true);
             }
         }
