@@ -243,7 +243,7 @@ namespace ZALNEVEL.Model
         /// Removes every favourite row with this Id. An unknown Id changes nothing and raises no
         /// error.
         /// </summary>
-        public static void delete(string id)
+        public static void DeleteFavorite(string id)
         {
             CreateDbFile();
             using (var conn = new SQLiteConnection(GetConnString()))
@@ -322,7 +322,7 @@ namespace ZALNEVEL.Model
         /// Returns all recent rows unsorted, in SQLite's row order; GetRecentTop gives them newest
         /// first. A NULL ConnectedTime reads as 0.
         /// </summary>
-        public static List<RecentItems> GetRececntList()
+        public static List<RecentItems> GetRecentList()
         {
             var list = new List<RecentItems>();
             CreateDbFile();
@@ -361,7 +361,7 @@ namespace ZALNEVEL.Model
         /// <summary>
         /// Removes every recent row with this Id. An unknown Id changes nothing.
         /// </summary>
-        public static void deleterecent(string id)
+        public static void DeleteRecent(string id)
         {
             CreateDbFile();
             using (var conn = new SQLiteConnection(GetConnString()))
@@ -379,7 +379,7 @@ namespace ZALNEVEL.Model
         /// <summary>
         /// Clears the recent list but keeps the RecentItems table and its columns.
         /// </summary>
-        public static void deleteWholeList()
+        public static void DeleteRecentList()
         {
             CreateDbFile();
             using (var conn = new SQLiteConnection(GetConnString()))

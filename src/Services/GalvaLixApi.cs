@@ -19,7 +19,7 @@ namespace ZALNEVEL.Services
         {
             try
             {
-                var secretKey = ResourceHelperTryGetSecretKey();
+                var secretKey = TryGetSecretKey();
                 var token = GetAccessTokenBySecretBlocking(secretKey);
                 if (string.IsNullOrWhiteSpace(token))
                     return Fail("Failed to obtain access token.");
@@ -67,7 +67,7 @@ namespace ZALNEVEL.Services
             }
         }
 
-        private string ResourceHelperTryGetSecretKey()
+        private string TryGetSecretKey()
         {
             try
             {

@@ -375,7 +375,7 @@ namespace ZALNEVEL.ViewModels
         public void ToggleFavorite(CityList city)
         {
             if (city.Fav)
-                Db.delete(city.Id);
+                Db.DeleteFavorite(city.Id);
             else
                 Db.SaveFavoriteList(new FavoriteCityList { Id = city.Id, Name = city.Name, Code = city.Code, CountryCode = city.CountryCode });
             UpdateAllList(Search);

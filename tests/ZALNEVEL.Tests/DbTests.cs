@@ -21,9 +21,9 @@ namespace ZALNEVEL.Tests
             // Db fixes its path when it is first used; the working directory must not move it.
             Directory.CreateDirectory(WorkDir);
             Environment.CurrentDirectory = WorkDir;
-            Db.deleteWholeList();
+            Db.DeleteRecentList();
             foreach (var favorite in Db.GetFavoriteList())
-                Db.delete(favorite.Id);
+                Db.DeleteFavorite(favorite.Id);
         }
 
         private static RecentItems Recent(string id, long time) => new RecentItems { Id = id, Name = "City " + id, ConnectedTime = time };
@@ -40,7 +40,7 @@ namespace ZALNEVEL.Tests
             Assert.Equal("", Db.GetFavoriteList().Single(x => x.Id == "3").CountryCode);
             Assert.True(Db.isFav("4"));
 
-            Db.delete("4");
+            Db.DeleteFavorite("4");
 
             Assert.False(Db.isFav("4"));
             Assert.Equal(new[] { "3" }, Db.GetFavoriteList().Select(x => x.Id));
@@ -66,7 +66,7 @@ namespace ZALNEVEL.Tests
 
             Assert.Equal(new[] { "3", "6", "5" }, top.Select(x => x.Id));
             Assert.Equal("Again", top[0].Name);
-            Assert.Equal(new[] { "2", "3", "4", "5", "6" }, Db.GetRececntList().Select(x => x.Id).OrderBy(x => x));
+            Assert.Equal(new[] { "2", "3", "4", "5", "6" }, Db.GetRecentList().Select(x => x.Id).OrderBy(x => x));
         }
 
         [Fact]
