@@ -93,7 +93,7 @@ namespace ZALNEVEL.Services
         /// </summary>
         private volatile bool _locationsBuilt;
 
-        // expose event as your interface wants
+        // Raised on the dispatcher after the locations cache is rebuilt
         public event Action? LocationsUpdated;
         // Disconnect awaiter (used during safety timer)
         private readonly object _disconnectLock = new();
@@ -311,7 +311,7 @@ namespace ZALNEVEL.Services
 
                 AuthenticationStatusChanged?.Invoke(this, AuthenticationStatus.Authenticated);
 
-                // Keep this: refresh inventory in the background after login
+                // Refresh inventory in the background after login
                 _ = Task.Run(async () =>
                 {
                     try { await PrefetchInventoryAsync(CancellationToken.None).ConfigureAwait(false); }
@@ -348,10 +348,9 @@ namespace ZALNEVEL.Services
 
             try
             {
-                // Figure out plan & location FIRST so we can set _activeConnection to the candidate
                 BuildProtocolPlan(out var primary, out var secondary, out var tertiary);
 
-                // IMPORTANT: set AtomConnection to the same location we pass to the SDK
+                // _activeConnection holds the same location that is passed to the manager
                 if (location == null)
                 {
                     // A null location dials the recommended one. It may be null when the
@@ -484,7 +483,7 @@ namespace ZALNEVEL.Services
             props.UseOptimization = useOptimization;
             // Both leak protections and the kill switch come from saved Settings, with the Disable
             // flags inverted.
-            props.DoCheckInternetConnectivity = false; // keep your current behavior
+            props.DoCheckInternetConnectivity = false;
             props.EnableDNSLeakProtection = !Settings.Default.DisableDNSLeakProtection;
             props.EnableIPv6LeakProtection = !Settings.Default.DisableIPv6LeakProtection;
             props.EnableIKS = Settings.Default.KillSwitch;
@@ -564,7 +563,7 @@ namespace ZALNEVEL.Services
         {
             if (al == null) return null;
 
-            // If you stash the real Atom City in AtomLocation, use it:
+            // An AtomLocation that carries its Atom City uses it directly
             if (al.AtomCity != null && al.AtomCity.Id > 0 && !string.IsNullOrWhiteSpace(al.AtomCity.Name))
                 return al.AtomCity;
 
@@ -684,7 +683,7 @@ namespace ZALNEVEL.Services
                     .Where(c => !string.IsNullOrWhiteSpace(c.CountrySlug))
                     .ToDictionary(c => c.CountrySlug!, c => c, StringComparer.OrdinalIgnoreCase);
 
-                // Build your UI-friendly list from AtomLocation
+                // Build the UI-friendly list from AtomLocation
                 var list = _cachedCities
                     .Select(city =>
                     {
